@@ -70,12 +70,15 @@ namespace Engineering.PersonalVpn {
    // ReadOnlyQueryException codes and messages starting with BUSINESS_INPUT_ pass through as
    // VpnError codes. Any other failure becomes LOCAL_QUERY_INVALID.
    try{
-    observed=new ObservedService(){tunnel=this};VerifyRuntime();
+    observed=new ObservedService(){tunnel=this};
     // Only error 1060 means "not connected". Any other Win32 error is LOCAL_QUERY_INVALID.
     try{observed.before=WindowsServiceObservation.Snapshot();}catch(System.ComponentModel.Win32Exception e){if(e.NativeErrorCode!=1060)throw new VpnError("LOCAL_QUERY_INVALID",null);return false;}
     // States 1 and 3 mean not connected. Anything else except state 4 with a nonzero, port-owning
     // Pid is an error.
     if(observed.before.State==1 || observed.before.State==3)return false;
+    // The runtime is verified only once a service may be running, so a first connect can still
+    // install it.
+    VerifyRuntime();
     if(observed.before.State!=4 || observed.before.Pid==0 || !await WindowsRpcOwnership.Owned(observed.before.Pid,15891))throw new VpnError("LOCAL_QUERY_INVALID",null);
     var json=Protocol.Json;var peerOutput=await Command("-p 127.0.0.1:15891 -o json -v peer list");var peers=json.Deserialize<object[]>(peerOutput);
     bool ready=Array.Exists(peers,delegate(object value){
