@@ -77,27 +77,26 @@ namespace Engineering.Tests {
             Assert.Equal("两次新的 VPN 密码不一致。", PasswordRecovery.Validate("zhang.san", code, password, password + "x"));
         }
 
-        static async Task<List<string>> Recover(string savedUser, Dictionary<string, object> reply) {
-            var steps = new List<string>();
+        static Task Recover(List<string> steps, string savedUser, Dictionary<string, object> reply) {
             var saved = new Dictionary<string, object> { { "username", savedUser } };
-            await PasswordRecovery.Execute("zhang.san", "code", "new-password", () => saved,
+            return PasswordRecovery.Execute("zhang.san", "code", "new-password", () => saved,
                 value => steps.Add("save " + Protocol.Flag(value, "logoutPending")), () => steps.Add("clear"), () => steps.Add("pause"),
                 () => { steps.Add("stop"); return Task.FromResult(0); },
                 body => { steps.Add("post " + body["username"] + " " + body["code"] + " " + body["newPassword"]); return Task.FromResult(reply); });
-            return steps;
         }
 
         [Fact]
         public async Task RecoveryStopsTheOldGrantBeforeAnythingIsCleared() {
-            Assert.Equal(new[] { "pause", "save True", "stop", "post zhang.san code new-password", "clear" },
-                await Recover("zhang.san", new Dictionary<string, object> { { "ok", true } }));
-            Assert.Equal("LOCAL_OTHER_ACCOUNT", (await Assert.ThrowsAsync<VpnError>(() => Recover("li.si", new Dictionary<string, object> { { "ok", true } }))).Code);
+            var steps = new List<string>();
+            await Recover(steps, "zhang.san", new Dictionary<string, object> { { "ok", true } });
+            Assert.Equal(new[] { "pause", "save True", "stop", "post zhang.san code new-password", "clear" }, steps);
+            steps.Clear();
+            Assert.Equal("LOCAL_OTHER_ACCOUNT", (await Assert.ThrowsAsync<VpnError>(() => Recover(steps, "li.si", new Dictionary<string, object> { { "ok", true } }))).Code);
+            Assert.Empty(steps);
             foreach (var reply in new[] { new Dictionary<string, object>(), new Dictionary<string, object> { { "ok", true }, { "credential", "x" } }, new Dictionary<string, object> { { "ok", true }, { "refreshToken", "x" } } }) {
-                var steps = new List<string>();
-                var saved = new Dictionary<string, object> { { "username", "zhang.san" } };
-                var error = await Assert.ThrowsAsync<VpnError>(() => PasswordRecovery.Execute("zhang.san", "code", "new-password", () => saved, v => { }, () => steps.Add("clear"), () => { }, () => Task.FromResult(0), b => Task.FromResult(reply)));
-                Assert.Equal("RECOVERY_RESULT_UNKNOWN", error.Code);
-                Assert.Empty(steps);
+                steps.Clear();
+                Assert.Equal("RECOVERY_RESULT_UNKNOWN", (await Assert.ThrowsAsync<VpnError>(() => Recover(steps, "zhang.san", reply))).Code);
+                Assert.DoesNotContain("clear", steps);
             }
         }
 
