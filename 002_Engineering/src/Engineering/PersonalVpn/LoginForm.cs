@@ -382,6 +382,7 @@ namespace Engineering.PersonalVpn {
                             async delegate {
                                 await tunnel.Stop();
                                 connected = false;
+                                hostPathPending = false;
                             },
                             delegate(Dictionary<string, object> body) { return api.Post("recover", body); });
                     username.Text = u;
@@ -1042,6 +1043,7 @@ namespace Engineering.PersonalVpn {
                 }
                 await tunnel.Stop();
                 connected = false;
+                hostPathPending = false;
 
                 if (saved != null) {
                     try {
