@@ -109,9 +109,11 @@ namespace Engineering.VpnSetup {
       var temp=Path.Combine(Path.GetDirectoryName(l.path), ".engineering-vpn-"+Guid.NewGuid().ToString("N")+".lnk");
       dynamic s=Shell().CreateShortcut(temp); s.TargetPath=l.target; s.Arguments=""; s.WorkingDirectory=l.working; s.IconLocation=l.icon; s.Save();
       // A non-null afterHash marks a shortcut this run wrote, and only those are restored on
-      // failure.
-      l.afterHash=HashFile(temp);
-      if(File.Exists(l.path)) File.Replace(temp,l.path,null); else File.Move(temp,l.path);
+      // failure, so it is set once the shortcut is in place. A failed Replace or Move drops the
+      // temp file.
+      var afterHash=HashFile(temp);
+      try { if(File.Exists(l.path)) File.Replace(temp,l.path,null); else File.Move(temp,l.path); } catch { File.Delete(temp); throw; }
+      l.afterHash=afterHash;
       dynamic r=Shell().CreateShortcut(l.path); Require(Same((string)r.TargetPath,l.target)&&string.IsNullOrEmpty((string)r.Arguments)&&Same((string)r.WorkingDirectory,l.working),"SHORTCUT_READBACK");
     }
     static void RestoreLinks(List<LinkPlan> links) {
@@ -202,7 +204,8 @@ namespace Engineering.VpnSetup {
             else if(Directory.Exists(Rollback)) Directory.Move(Rollback,legacy);
           }
           if(retiredMoved&&Directory.Exists(retired)&&!Directory.Exists(Rollback)) Directory.Move(retired,Rollback);
-          if(Directory.Exists(staging)) RemoveOwned(staging); if(File.Exists(journal)) File.Delete(journal);
+          // Staging without its receipt failed during the copy, so only this run's files are in it.
+          if(Directory.Exists(staging)) { if(File.Exists(Path.Combine(staging,"installed.json"))) RemoveOwned(staging); else { Child(staging); Directory.Delete(staging,true); } } if(File.Exists(journal)) File.Delete(journal);
         }
         throw;
       }

@@ -94,6 +94,7 @@ internal static class TunnelHealthWait
                 if (await healthy().ConfigureAwait(false))
                 {
                     outcome.Healthy = true;
+                    outcome.Failure = FailureNone;
                     return outcome;
                 }
                 // No peer session yet: keep polling within the session budget.
@@ -120,6 +121,7 @@ internal static class TunnelHealthWait
                 if (await healthy().ConfigureAwait(false))
                 {
                     outcome.Healthy = true;
+                    outcome.Failure = FailureNone;
                     return outcome;
                 }
                 // The peer session dropped while the address was pending: leave to restart the

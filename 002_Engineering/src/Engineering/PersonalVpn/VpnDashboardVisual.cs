@@ -123,8 +123,8 @@ timer.Tick+=async delegate{
         values[2].Text=r.Available? TrafficAccumulator.Bytes(r.Tx):"暂无数据";
         values[3].Text=r.Available? TrafficAccumulator.Bytes(r.Rx):"暂无数据";
         address.Text="专网地址："+(r.Available?r.Address:"暂无数据");
-        // "hh" shows only the hours part. A session of 25 hours displays as 01:00:00.
-        elapsed.Text="统计时长："+(r.Available? TimeSpan.FromMilliseconds(r.ElapsedMs).ToString(@"hh\:mm\:ss"):"暂无数据");
+        // Hours are counted in full, so a session of 25 hours displays as 25:00:00.
+        elapsed.Text="统计时长："+(r.Available? ((long)TimeSpan.FromMilliseconds(r.ElapsedMs).TotalHours).ToString("00")+TimeSpan.FromMilliseconds(r.ElapsedMs).ToString(@"\:mm\:ss"):"暂无数据");
     }
     finally{reading=false;}
 };
