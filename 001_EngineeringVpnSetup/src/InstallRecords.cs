@@ -1,8 +1,3 @@
-using Microsoft.Win32;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 namespace Engineering.VpnSetup
 {
     internal sealed class Member

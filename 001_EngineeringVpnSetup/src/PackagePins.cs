@@ -1,5 +1,3 @@
-using System;
-
 namespace Engineering.VpnSetup
 {
     internal static class PackagePins

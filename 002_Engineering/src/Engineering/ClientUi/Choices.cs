@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace Engineering.ClientUi {
     /// <summary>
     /// Cancel comes first, so it is the default value 0.

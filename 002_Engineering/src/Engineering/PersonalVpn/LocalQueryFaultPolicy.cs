@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics.Eventing.Reader;
-using System.ServiceProcess;
 namespace Engineering.PersonalVpn { internal sealed class ReadOnlyQueryException : Exception { internal readonly string Code; internal ReadOnlyQueryException(string code):base(code){Code=code;} }
 /// <summary>
 /// Codes listed in IsUnconfirmed make a failed connect skip tunnel teardown. MustSuspend is true

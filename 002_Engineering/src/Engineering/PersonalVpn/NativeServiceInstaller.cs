@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using Engineering.PersonalVpn;
 namespace Engineering.PersonalVpn{static class NativeServiceInstaller{[DllImport("advapi32.dll",SetLastError=true,CharSet=CharSet.Unicode)]static extern IntPtr OpenSCManager(string machine,string database,uint access);
 [DllImport("advapi32.dll",SetLastError=true,CharSet=CharSet.Unicode)]static extern IntPtr CreateService(IntPtr manager,string name,string display,uint access,uint type,uint start,uint error,string binary,string group,IntPtr tag,string dependencies,string account,string password);
 /// <summary>

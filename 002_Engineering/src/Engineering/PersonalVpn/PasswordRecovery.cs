@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using Engineering.PersonalVpn;
 
 /// Reviewed, pin-verified endpoint. Values outside this exact schema/hash are unusable.
 internal sealed class PinnedBusinessEndpoint {

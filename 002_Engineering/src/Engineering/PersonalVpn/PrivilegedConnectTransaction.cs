@@ -1,8 +1,5 @@
 using System;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Threading.Tasks;
-using Microsoft.Win32;
 namespace Engineering.PersonalVpn { internal static class PrivilegedConnectTransaction {
  /// <summary>
  /// A null or unhealthy health outcome counts as a failed connect. Local-query codes are rethrown

@@ -6,7 +6,6 @@ using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 
 namespace Engineering.PersonalVpn {
  internal sealed class PrivilegedTunnel {

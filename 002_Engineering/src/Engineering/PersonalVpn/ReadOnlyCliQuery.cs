@@ -1,19 +1,8 @@
 using System;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.IO;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
-using System.Timers;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Windows.Forms.VisualStyles;
-using Microsoft.Win32;
 
 namespace Engineering.PersonalVpn {
     internal static class ReadOnlyCliQuery {

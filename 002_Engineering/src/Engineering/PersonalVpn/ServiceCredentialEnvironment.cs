@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using System.Threading;
 using Microsoft.Win32;
 namespace Engineering.PersonalVpn { internal static class ServiceCredentialEnvironment {
  /// <summary>
