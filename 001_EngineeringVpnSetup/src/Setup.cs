@@ -67,7 +67,7 @@ namespace Engineering.VpnSetup {
     }
 
     static Installed CheckInstalled(string dir) {
-      Child(dir); var p=Path.Combine(dir,"installed.json"); Require(File.Exists(p)&&new FileInfo(p).Length<262144,"UNMANAGED_DIRECTORY: "+dir);
+      Child(dir); var p=Path.Combine(dir,"installed.json"); Require(File.Exists(p)&&new FileInfo(p).Length<Json.MaxJsonLength,"UNMANAGED_DIRECTORY: "+dir);
       var r=Json.Deserialize<Installed>(File.ReadAllText(p,Encoding.UTF8)); Require(r.product=="EngineeringPersonalVPN"&&ValidVersion(r.version),"INSTALL_RECEIPT");
       CheckMembers(dir,r.files,true); return r;
     }
@@ -132,12 +132,12 @@ namespace Engineering.VpnSetup {
       // That directory must sit directly under Root and be named as a version, for example
       // Root\1.0.17.
       if(!Directory.Exists(p)||!Same(Path.GetDirectoryName(p),Root)||!ValidVersion(Path.GetFileName(p))) return null; Child(p);
-      var mp=Path.Combine(p,"manifest.json"); if(!File.Exists(mp)||new FileInfo(mp).Length>262144) return null;
+      var mp=Path.Combine(p,"manifest.json"); if(!File.Exists(mp)||new FileInfo(mp).Length>Json.MaxJsonLength) return null;
       var manifest=Json.DeserializeObject(File.ReadAllText(mp,Encoding.UTF8)) as Dictionary<string,object>; if(manifest==null||!manifest.ContainsKey("files")||!manifest.ContainsKey("version")) return null;
       var files=manifest["files"] as Dictionary<string,object>; if(files==null) return null;
       var members=new List<Member>(); foreach(var kv in files) { var row=kv.Value as Dictionary<string,object>; if(row==null) return null; members.Add(new Member{path=kv.Key,bytes=Convert.ToInt64(row["bytes"]),sha256=(string)row["sha256"]}); }
       CheckMembers(p,members.ToArray(),true); var version=(string)manifest["version"]; var info=FileVersionInfo.GetVersionInfo(Path.Combine(p,"EngineeringPersonalVPN.exe"));
-      Require(version==Path.GetFileName(p)&&ValidVersion(version)&&new Version(version)<=new Version("1.0.18")&&info.ProductName=="EngineeringPersonalVPN","LEGACY_PRODUCT_IDENTITY");
+      Require(version==Path.GetFileName(p)&&ValidVersion(version)&&new Version(version)<=new Version(PackagePins.Version)&&info.ProductName=="EngineeringPersonalVPN","LEGACY_PRODUCT_IDENTITY");
       // Only the executable may differ from this package. Every other legacy file must match a
       // pinned hash.
       foreach(var row in members.Where(r=>r.path!="EngineeringPersonalVPN.exe")) Require(PackagePins.Files.Any(n=>n.path.Equals(row.path,StringComparison.OrdinalIgnoreCase)&&n.sha256==row.sha256),"LEGACY_DEPENDENCY_CHANGED");
@@ -150,7 +150,7 @@ namespace Engineering.VpnSetup {
       // journal is deleted only after completion or after a finished undo. Continuing could
       // overwrite state that still needs manual recovery.
       if(Directory.Exists(Root)) Require(Directory.GetFiles(Root,"install-*.json").Length==0,"上次更新曾中断，请保留安装目录并核对恢复，未继续覆盖。");
-      if(Directory.Exists(Current)) { var old=CheckInstalled(Current); Require(new Version(old.version)<=new Version("1.0.18"),"VERSION_DOWNGRADE_REFUSED"); }
+      if(Directory.Exists(Current)) { var old=CheckInstalled(Current); Require(new Version(old.version)<=new Version(PackagePins.Version),"VERSION_DOWNGRADE_REFUSED"); }
       if(Directory.Exists(Rollback)) CheckInstalled(Rollback);
       var links=PlanLinks(); var legacy=Directory.Exists(Current)?Current:FindLegacy(links);
       Directory.CreateDirectory(Root);
@@ -164,8 +164,8 @@ namespace Engineering.VpnSetup {
           using(var src=File.Open(srcPath,FileMode.Open,FileAccess.Read,FileShare.Read)) using(var dst=new FileStream(outPath,FileMode.CreateNew,FileAccess.Write,FileShare.None)) { src.CopyTo(dst); dst.Flush(true); }
         }
         // Re-reads the receipt to confirm the copied hashes and that no extra files are present.
-        Write(Path.Combine(staging,"installed.json"),new Installed{version="1.0.18",files=PackagePins.Files}); CheckInstalled(staging);
-        Write(journal,new{phase="prepared",id=txn,stage=staging,current=Current,previous=previous,oldLocation=legacy,retired=retired,version="1.0.18",links=links});
+        Write(Path.Combine(staging,"installed.json"),new Installed{version=PackagePins.Version,files=PackagePins.Files}); CheckInstalled(staging);
+        Write(journal,new{phase="prepared",id=txn,stage=staging,current=Current,previous=previous,oldLocation=legacy,retired=retired,version=PackagePins.Version,links=links});
         Inject("staged");
         if(legacy!=null) {
           // An older layout without a receipt gets one built from its manifest, so CheckInstalled
@@ -184,13 +184,13 @@ namespace Engineering.VpnSetup {
         // Only one rollback copy is kept: the older one is retired and then deleted below.
         if(Directory.Exists(Rollback)) { Directory.Move(Rollback,retired); retiredMoved=true; }
         if(moved) Directory.Move(previous,Rollback);
-        Write(Path.Combine(Root,"completed-"+txn+".json"),new{version="1.0.18",current=Current,desktop=links.Select(l=>new{l.path,l.target,sha256=l.afterHash}).ToArray(),atUtc=DateTime.UtcNow.ToString("o"),accountDataChanged=false,networkOrServiceChanged=false,rollback=Directory.Exists(Rollback)?Rollback:null});
+        Write(Path.Combine(Root,"completed-"+txn+".json"),new{version=PackagePins.Version,current=Current,desktop=links.Select(l=>new{l.path,l.target,sha256=l.afterHash}).ToArray(),atUtc=DateTime.UtcNow.ToString("o"),accountDataChanged=false,networkOrServiceChanged=false,rollback=Directory.Exists(Rollback)?Rollback:null});
         // From here, cleanup failures are not undone: the new version stays in place and the
         // exception still reaches Main, which returns 1.
         completed=true;
         if(retiredMoved) RemoveOwned(retired);
         File.Delete(journal);
-        Console.WriteLine(Json.Serialize(new{installed=true,version="1.0.18",current=Current,links=links.Count,accountDataChanged=false,networkOrServiceChanged=false}));
+        Console.WriteLine(Json.Serialize(new{installed=true,version=PackagePins.Version,current=Current,links=links.Count,accountDataChanged=false,networkOrServiceChanged=false}));
       } catch {
         if(!completed) {
           RestoreLinks(links);

@@ -234,7 +234,7 @@ namespace Engineering.PersonalVpn {
                     null,
                     PeerSessionBudgetMs,
                     PrivateAddressBudgetMs,
-                    600,
+                    TunnelHealthWait.PollMilliseconds,
                     cancellation,
                     null);
             // Kept so that the failure reason is available after the health wait returns false.
@@ -447,11 +447,11 @@ namespace Engineering.PersonalVpn {
 
         private void InitializeRecovery() {
             LoadBusinessEndpoint();
-            probeTimer.Interval = 30000;
+            probeTimer.Interval = (int)TunnelRecovery.ProbeIntervalMs;
             probeTimer.Tick += async delegate {
                 // The interval is set before the await: 15 s while the window is visible, 30 s in
                 // the tray.
-                probeTimer.Interval = Visible ? 15000 : 30000;
+                probeTimer.Interval = (int)(Visible ? TunnelRecovery.ProbeIntervalForegroundMs : TunnelRecovery.ProbeIntervalMs);
 
                 await ProbeTick();
             };
@@ -566,7 +566,7 @@ namespace Engineering.PersonalVpn {
             if (automaticRecoverySuspended) {
                 return false;
             }
-            if (probeAttempts >= 5) {
+            if (probeAttempts >= TunnelRecovery.MaxAttempts) {
                 SuspendAutomaticRecovery("多次恢复后仍未确认可信主机连接，已停止自动重连；请核对网络后主动登录。");
                 return false;
             }
@@ -700,10 +700,10 @@ namespace Engineering.PersonalVpn {
                         businessHost, businessPort, businessPinnedSha, 5000, token);
                 RequireRecovery(generation, token);
                 int fault = outcome.Ok
-                    ? 0
-                    : outcome.Reason == "PROBE_TLS_UNAUTHENTICATED" || outcome.Reason == "PROBE_INPUT_INVALID" ? 2 : 1;
+                    ? TunnelRecovery.ProbeOk
+                    : outcome.Reason == "PROBE_TLS_UNAUTHENTICATED" || outcome.Reason == "PROBE_INPUT_INVALID" ? TunnelRecovery.ProbeUnauthorized : TunnelRecovery.ProbeUnreachable;
                 bool localPresent = false;
-                if (fault == 1) {
+                if (fault == TunnelRecovery.ProbeUnreachable) {
                     localPresent = await tunnel.Healthy();
                     RequireRecovery(generation, token);
                 }
@@ -718,15 +718,15 @@ namespace Engineering.PersonalVpn {
                 probeFailures = decision.ConsecutiveFailures;
                 probeAttempts = decision.Attempts;
                 probeNextAttemptAt = decision.NextAttemptAtMs;
-                if (decision.Action == 1) {
+                if (decision.Action == TunnelRecovery.ActionSkip) {
                     return;
-                } else if (decision.Action == 0) {
+                } else if (decision.Action == TunnelRecovery.ActionHealthy) {
                     connected = true;
                     hostPathPending = false;
                     status.Text = "个人 VPN 已连接（可信业务主机数据路径已核对）。";
                     return;
-                } else if (decision.Action == 2
-                           && decision.Fault == 4) {
+                } else if (decision.Action == TunnelRecovery.ActionHold
+                           && decision.Fault == TunnelRecovery.FaultHost) {
                     // The sustained peer is real and its private address is present. A business host
                     // that is still hardening or publishing remains on bounded host-path polling,
                     // without stopping/recreating or revoking the valid tunnel.
@@ -734,15 +734,15 @@ namespace Engineering.PersonalVpn {
                     return;
                 } else {
                     connected = false;
-                    if (decision.Action == 4) {
-                        if (decision.Fault == 3) {
+                    if (decision.Action == TunnelRecovery.ActionGiveUp) {
+                        if (decision.Fault == TunnelRecovery.FaultTrust) {
                             // Certificate/input substitution is deterministic and may not be retried.
                             throw new VpnError("PRIVATE_HOST_CERTIFICATE_REJECTED", null);
                         }
                         SuspendAutomaticRecovery("多次恢复后仍未确认可信主机连接，已停止自动重连；请核对网络后主动登录。");
                         return;
-                    } else if (decision.Action == 3) {
-                        // Action 3 rebuilds the tunnel under a new generation.
+                    } else if (decision.Action == TunnelRecovery.ActionRebuild) {
+                        // The rebuild runs under a new generation.
                         status.Text = "可信主机数据路径不可达，正在核对并受控恢复；尚未确认连接。";
                         await RebuildAfterProbe(generation, token);
                         return;
@@ -977,7 +977,7 @@ namespace Engineering.PersonalVpn {
             }
             // Configuration or pin failures, an exhausted budget, or no remaining intent all stop
             // automatic reconnects; the tunnel is still stopped below.
-            if (configurationProblem || probeAttempts >= 5 || !hasActiveUserIntent) {
+            if (configurationProblem || probeAttempts >= TunnelRecovery.MaxAttempts || !hasActiveUserIntent) {
                 automaticRecoverySuspended = true;
             }
             Busy(true, "连接尚未确认，正在正常核对本机网络停止状态…");

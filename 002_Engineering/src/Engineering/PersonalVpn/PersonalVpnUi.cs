@@ -74,7 +74,7 @@ namespace Engineering.PersonalVpn {
                 detail == "个人 VPN 已连接，授权与可信业务主机数据路径已核对。" ||
                 detail == "个人 VPN 已连接（可信业务主机数据路径已核对）。")
                 return new VpnStatusPresentation("已连接", Color.FromArgb(0x16, 0x65, 0x34), Color.FromArgb(0xF0, 0xFD, 0xF4));
-            if (detail == "私人网络会话仍在，但业务主机响应尚未确认；已保留当前隧道并继续检查，不因这次探测超时请求管理员授权。")
+            if (detail == LoginForm.HostPathPendingText)
                 return new VpnStatusPresentation("业务路径待确认", Color.FromArgb(0x92, 0x40, 0x0E), Color.FromArgb(0xFF, 0xFB, 0xEB));
             if (detail == "已断开并退出 VPN 账号。") return new VpnStatusPresentation("已断开", Muted, Color.White);
             if (detail.StartsWith("正在", StringComparison.Ordinal) || detail == "请在恢复窗口中操作；不会自动登录。")

@@ -21,7 +21,7 @@ namespace Engineering.PersonalVpn {
   /// missing file or a different ownerSid both give SERVICE_OTHER_USER.
   /// </summary>
   private void VerifyService(){using(var c=new System.Management.ManagementObject("Win32_Service.Name='"+Service+"'")){c.Get();var path=Convert.ToString(c["PathName"]);if(!String.Equals(path,NativeServiceInstaller.ImagePath(Core,System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),Service,"network.toml")),StringComparison.OrdinalIgnoreCase))throw new VpnError("SERVICE_OWNER_UNCONFIRMED",null);}var owner=System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),Service,"owner.json");RuntimePolicy.NoReparse(owner);if(!System.IO.File.Exists(owner)||Protocol.Str(Protocol.Json.Deserialize<System.Collections.Generic.Dictionary<string,object>>(System.IO.File.ReadAllText(owner)),"ownerSid")!=ownerSid)throw new VpnError("SERVICE_OTHER_USER",null);} 
-  private async Task<string> Command(string args){var psi=new ProcessStartInfo{FileName=Cli,Arguments=args,UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,RedirectStandardOutput=true,RedirectStandardError=true,WorkingDirectory=root};return await ReadOnlyCliQuery.Run(psi,4000,1048576);}
+  private async Task<string> Command(string args){var psi=new ProcessStartInfo{FileName=Cli,Arguments=args,UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,RedirectStandardOutput=true,RedirectStandardError=true,WorkingDirectory=root};return await ReadOnlyCliQuery.Run(psi,ReadOnlyCliQuery.BudgetMilliseconds,ReadOnlyCliQuery.MaximumCharacters);}
   /// <summary>
   /// An absent service counts as already stopped. Otherwise ownership is verified before stopping,
   /// and the credential environment is cleared only after the stop wait.
@@ -37,7 +37,7 @@ namespace Engineering.PersonalVpn {
    object expiry,connO; if(!grant.TryGetValue("credentialExpiresAt",out expiry)||Convert.ToDouble(expiry)<=DateTime.UtcNow.Subtract(new DateTime(1970,1,1)).TotalMilliseconds)throw new VpnError("SESSION_EXPIRED",null); if(!grant.TryGetValue("connection",out connO)||!(connO is System.Collections.Generic.Dictionary<string,object>))throw new VpnError("CONNECTION_INVALID",null);var conn=(System.Collections.Generic.Dictionary<string,object>)connO;var net=Protocol.Str(conn,"networkName");var cred=Protocol.Str(grant,"credential");
    // The credential must decode to exactly 32 bytes, and bad base64 becomes CREDENTIAL_INVALID.
    // One to eight peers are accepted.
-   if(net!="engineering-trial-2d9ba8cc7eae")throw new VpnError("CONNECTION_INVALID",null);byte[] key;try{key=Convert.FromBase64String(cred);}catch{throw new VpnError("CREDENTIAL_INVALID",null);}if(key.Length!=32||net.Length<1||net.Length>128)throw new VpnError("CREDENTIAL_INVALID",null);object peersO; if(!conn.TryGetValue("peers",out peersO)||!(peersO is System.Collections.IList))throw new VpnError("CONNECTION_INVALID",null);var peers=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<object>((System.Collections.IList)peersO));if(peers.Length<1||peers.Length>8)throw new VpnError("CONNECTION_INVALID",null);
+   if(net!=RuntimePolicy.NetworkName)throw new VpnError("CONNECTION_INVALID",null);byte[] key;try{key=Convert.FromBase64String(cred);}catch{throw new VpnError("CREDENTIAL_INVALID",null);}if(key.Length!=32||net.Length<1||net.Length>128)throw new VpnError("CREDENTIAL_INVALID",null);object peersO; if(!conn.TryGetValue("peers",out peersO)||!(peersO is System.Collections.IList))throw new VpnError("CONNECTION_INVALID",null);var peers=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<object>((System.Collections.IList)peersO));if(peers.Length<1||peers.Length>8)throw new VpnError("CONNECTION_INVALID",null);
    // The reparse check runs before creation. SetAccessRuleProtection(true,false) drops inherited
    // rules, leaving LocalSystem and Administrators with inheritable full control, which then
    // covers network.toml and owner.json.
@@ -54,14 +54,14 @@ namespace Engineering.PersonalVpn {
   }
 
   private sealed class ObservedService{public WindowsServiceObservation.ServiceFacts before;public PinnedBusinessEndpoint endpoint;public TrustedRelayPath.AuthorityRoute target;public PrivilegedTunnel tunnel;
-   public async Task<bool> Connected(){var output=await tunnel.Command("-p 127.0.0.1:15891 -o json -v route dump");return TrustedRelayPath.MatchesDump(output,target.PeerId,"ZpjdckOxChuLFzIou6LGOj65r2FykTsrcbF0Lfmjt3g=");}
+   public async Task<bool> Connected(){var output=await tunnel.Command("-p 127.0.0.1:15891 -o json -v route dump");return TrustedRelayPath.MatchesDump(output,target.PeerId,RuntimePolicy.AuthorityPublicKey);}
    public Task<HostProbe.Outcome> Probe(){return HostProbe.Probe(endpoint.Host,endpoint.Port,endpoint.CertificateSha256,5000,System.Threading.CancellationToken.None);}
    /// <summary>
    /// Stable needs state 4, the same Pid as the first snapshot, port 15891 still owned, and the
    /// endpoint host still routed through the target peer.
    /// </summary>
    public async Task<bool> Stable(){var current=WindowsServiceObservation.Snapshot();if(current.State!=4||current.Pid!=before.Pid)return false;if(!await WindowsRpcOwnership.Owned(current.Pid,15891))return false;var json=Protocol.Json;var peerOutput=await tunnel.Command("-p 127.0.0.1:15891 -o json -v peer list");var route=TrustedRelayPath.Find(json.Deserialize<object[]>(peerOutput),endpoint.Host);
-    if(route==null||route.PeerId!=target.PeerId)return false;var routeOutput=await tunnel.Command("-p 127.0.0.1:15891 -o json -v route dump");return TrustedRelayPath.MatchesDump(routeOutput,target.PeerId,"ZpjdckOxChuLFzIou6LGOj65r2FykTsrcbF0Lfmjt3g=");
+    if(route==null||route.PeerId!=target.PeerId)return false;var routeOutput=await tunnel.Command("-p 127.0.0.1:15891 -o json -v route dump");return TrustedRelayPath.MatchesDump(routeOutput,target.PeerId,RuntimePolicy.AuthorityPublicKey);
    }
   }
   internal async Task<bool> PeerSessionPresent(){
@@ -84,7 +84,7 @@ namespace Engineering.PersonalVpn {
      var row=value as System.Collections.Generic.Dictionary<string,object>;object peerO;if(row==null||!row.TryGetValue("peer",out peerO)||!(peerO is System.Collections.Generic.Dictionary<string,object>))return false;var peer=(System.Collections.Generic.Dictionary<string,object>)peerO;object connsO;if(!peer.TryGetValue("conns",out connsO)||!(connsO is object[]))return false;
      // A peer is ready only if an open conn carries the pinned remote static key, rebuilt from the
      // JSON number array byte by byte.
-     return Array.Exists((object[])connsO,delegate(object conn){var c=conn as System.Collections.Generic.Dictionary<string,object>;object closed,staticKey;return c!=null&&c.TryGetValue("is_closed",out closed)&&closed is bool&&!((bool)closed)&&c.TryGetValue("noise_remote_static_pubkey",out staticKey)&&staticKey is object[]&&Convert.ToBase64String(Array.ConvertAll((object[])staticKey,delegate(object o){return Convert.ToByte(o);}))=="ZpjdckOxChuLFzIou6LGOj65r2FykTsrcbF0Lfmjt3g=";});
+     return Array.Exists((object[])connsO,delegate(object conn){var c=conn as System.Collections.Generic.Dictionary<string,object>;object closed,staticKey;return c!=null&&c.TryGetValue("is_closed",out closed)&&closed is bool&&!((bool)closed)&&c.TryGetValue("noise_remote_static_pubkey",out staticKey)&&staticKey is object[]&&Convert.ToBase64String(Array.ConvertAll((object[])staticKey,delegate(object o){return Convert.ToByte(o);}))==RuntimePolicy.AuthorityPublicKey;});
     });
     // A second snapshot rejects a restart (changed Pid) between the two reads.
     if(ready){var currentAfter=WindowsServiceObservation.Snapshot();return currentAfter.State==4 && currentAfter.Pid==observed.before.Pid && await WindowsRpcOwnership.Owned(currentAfter.Pid,15891);}

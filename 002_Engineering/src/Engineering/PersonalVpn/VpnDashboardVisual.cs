@@ -43,7 +43,7 @@ root.Controls.Add(rail,0,0);
 var scroll=new Panel{Dock=DockStyle.Fill,AutoScroll=true,Padding=new Padding(30,24,30,24)};
 var content=Stack("vpn-main");scroll.Controls.Add(content);root.Controls.Add(scroll,1,0);
 var heading=Text("connection-headline","登录个人 VPN",23,true);Add(content,heading,8);
-detail.Name="connection-detail";detail.AutoSize=true;detail.Font=new Font("Microsoft YaHei UI",10);detail.ForeColor=Muted;detail.Text="VPN 登录只建立私人网络。业务账号仍须在员工端单独登录。";detail.UseMnemonic=false;Add(content,detail,18);
+detail.Name="connection-detail";detail.AutoSize=true;detail.Font=new Font("Microsoft YaHei UI",10);detail.ForeColor=Muted;detail.Text=PersonalVpnVisual.InitialDetail;detail.UseMnemonic=false;Add(content,detail,18);
 var credentials=Stack("vpn-login");
 Add(credentials,Text("username-label","VPN 账号",10),5);username.Name="vpn-username";username.AccessibleName="VPN 账号";username.Font=new Font("Microsoft YaHei UI",12);Add(credentials,username,16);
 Add(credentials,Text("password-label","VPN 密码",10),5);password.Name="vpn-password";password.AccessibleName="VPN 密码";password.UseSystemPasswordChar=true;password.Font=new Font("Microsoft YaHei UI",12);Add(credentials,password,8);

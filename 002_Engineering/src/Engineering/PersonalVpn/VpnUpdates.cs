@@ -73,7 +73,7 @@ internal sealed class VpnUpdates:IDisposable{
   }
  }
  private static async Task<string> Fetch(CancellationToken cancellation){
-  var q=(HttpWebRequest)WebRequest.Create("https://updates.example/downloads/manifest.json");
+  var q=(HttpWebRequest)WebRequest.Create(UpdateOffer.ManifestUrl);
   // Redirects are not followed. A 3xx response fails the status check and throws.
   q.Method="GET";q.AllowAutoRedirect=false;q.Timeout=10000;q.ReadWriteTimeout=10000;q.Accept="application/json";
   q.UserAgent="EngineeringPersonalVPN-UpdateCheck";q.Headers["Cache-Control"]="no-cache";

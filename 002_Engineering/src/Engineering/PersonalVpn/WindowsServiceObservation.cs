@@ -25,7 +25,7 @@ namespace Engineering.PersonalVpn {
             if (manager == IntPtr.Zero) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
             IntPtr service = IntPtr.Zero;
             try {
-                service = OpenService(manager, "EngineeringPersonalVPN", 0x0004);
+                service = OpenService(manager, PrivilegedTunnel.Service, 0x0004);
                 if (service == IntPtr.Zero) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
                 ServiceFacts facts = new ServiceFacts();
                 int needed;
