@@ -220,7 +220,7 @@ namespace Engineering.VpnSetup {
         if(!Quiet && MessageBox.Show("将更新到固定安装位置，并沿用桌面“工程协同·个人 VPN”入口。账号和连接设置不变。请先正常退出旧个人 VPN。","工程协同 · 安装或更新 1.0.18",MessageBoxButtons.OKCancel,MessageBoxIcon.Information)!=DialogResult.OK) return 2;
         // Scoped to the user's SID. WaitOne(0) makes a second concurrent run fail at once instead
         // of waiting.
-        var global="Local\\EngineeringPersonalVPNSetup-"+WindowsIdentity.GetCurrent().User.Value; using(var mutex=new Mutex(false,global)) { Require(mutex.WaitOne(0),"INSTALL_ALREADY_RUNNING"); try{Execute();}finally{mutex.ReleaseMutex();} }
+        var mutexName="Local\\EngineeringPersonalVPNSetup-"+WindowsIdentity.GetCurrent().User.Value; using(var mutex=new Mutex(false,mutexName)) { Require(mutex.WaitOne(0),"INSTALL_ALREADY_RUNNING"); try{Execute();}finally{mutex.ReleaseMutex();} }
         if(!Quiet) MessageBox.Show("更新完成。请使用原来的桌面快捷方式打开新版。","工程协同 · 个人 VPN",MessageBoxButtons.OK,MessageBoxIcon.Information);
         return 0;
       } catch(Exception e) { Console.Error.WriteLine(e.Message); if(!Quiet) MessageBox.Show("未完成更新："+e.Message+"\n原账号和网络设置未清除。","工程协同 · 个人 VPN",MessageBoxButtons.OK,MessageBoxIcon.Warning); return 1; }

@@ -109,7 +109,7 @@ internal static class TunnelHealthWait
             // The address phase gets its own budget from this moment, still clipped to the overall
             // cap.
             long addressUntil = Math.Min(env.NowMs() + (privateAddressBudgetMs < 0 ? 0 : privateAddressBudgetMs), absoluteCap);
-            bool peerStillPresent = false;
+            bool peerSessionDropped = false;
             while (true)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -128,7 +128,7 @@ internal static class TunnelHealthWait
                 // session phase.
                 if (!await peerSessionPresent().ConfigureAwait(false))
                 {
-                    peerStillPresent = true;
+                    peerSessionDropped = true;
                     break;
                 }
                 outcome.Failure = FailurePrivateAddressPending;
@@ -137,7 +137,7 @@ internal static class TunnelHealthWait
                 if (progress != null) progress(pendingText);
                 await env.Delay(poll, cancellationToken).ConfigureAwait(false);
             }
-            if (!peerStillPresent)
+            if (!peerSessionDropped)
             {
                 return outcome;
             }

@@ -676,9 +676,9 @@ namespace Engineering.PersonalVpn {
 
         /// <summary>
         /// Generation and token are captured before the first await, so a Resume, logout or rebuild
-        /// started meanwhile turns this tick stale. Fault 0 means the probe passed, 1 a plain
-        /// failure and 2 a certificate or input rejection. The local tunnel is queried only for
-        /// fault 1.
+        /// started meanwhile turns this tick stale. The probe result is ProbeOk when it passed,
+        /// ProbeUnauthorized for a certificate or input rejection and ProbeUnreachable otherwise.
+        /// The local tunnel is queried only when the host is unreachable.
         /// </summary>
         private async Task ProbeTick() {
             if (probeBusy || busy || recoveryInProgress || automaticRecoverySuspended || !intent.Requested || IsDisposed) {
@@ -699,16 +699,16 @@ namespace Engineering.PersonalVpn {
                 HostProbe.Outcome outcome = await HostProbe.Probe(
                         businessHost, businessPort, businessPinnedSha, 5000, token);
                 RequireRecovery(generation, token);
-                int fault = outcome.Ok
+                int probe = outcome.Ok
                     ? TunnelRecovery.ProbeOk
                     : outcome.Reason == "PROBE_TLS_UNAUTHENTICATED" || outcome.Reason == "PROBE_INPUT_INVALID" ? TunnelRecovery.ProbeUnauthorized : TunnelRecovery.ProbeUnreachable;
                 bool localPresent = false;
-                if (fault == TunnelRecovery.ProbeUnreachable) {
+                if (probe == TunnelRecovery.ProbeUnreachable) {
                     localPresent = await tunnel.Healthy();
                     RequireRecovery(generation, token);
                 }
                 TunnelRecovery.Decision decision = TunnelRecovery.AfterProbeWithLocalTunnel(
-                    fault, localPresent, RecoveryNow(),
+                    probe, localPresent, RecoveryNow(),
                         intent.Requested, busy || recoveryInProgress, generation, probeGeneration,
                         probeFailures, probeAttempts, probeNextAttemptAt);
 

@@ -29,12 +29,12 @@ namespace Engineering.PersonalVpn
             {
                 Dictionary<string, object> p = Map(pair); object route;
                 if (p == null || !p.TryGetValue("route", out route)) continue;
-                Dictionary<string, object> r = Map(route); object forwarded;
-                if (r == null || !r.TryGetValue("ipv4_addr", out forwarded) || forwarded == null) continue;
-                Dictionary<string, object> addr = Map(forwarded); if (addr == null) throw new FormatException("IPV4_SCHEMA");
-                if (!addr.TryGetValue("address", out forwarded)) throw new FormatException("IPV4_SCHEMA");
-                Dictionary<string, object> core = Map(forwarded); if (core == null || !core.TryGetValue("addr", out forwarded)) throw new FormatException("IPV4_SCHEMA");
-                if (Number(forwarded) != expected) continue;
+                Dictionary<string, object> r = Map(route); object value;
+                if (r == null || !r.TryGetValue("ipv4_addr", out value) || value == null) continue;
+                Dictionary<string, object> addr = Map(value); if (addr == null) throw new FormatException("IPV4_SCHEMA");
+                if (!addr.TryGetValue("address", out value)) throw new FormatException("IPV4_SCHEMA");
+                Dictionary<string, object> core = Map(value); if (core == null || !core.TryGetValue("addr", out value)) throw new FormatException("IPV4_SCHEMA");
+                if (Number(value) != expected) continue;
                 if (result != null) throw new FormatException("AMBIGUOUS_AUTHORITY_ROUTE");
                 object peer, cost;
                 if (!r.TryGetValue("peer_id", out peer) || !r.TryGetValue("cost", out cost)) throw new FormatException("ROUTE_SCHEMA");
@@ -126,8 +126,8 @@ namespace Engineering.PersonalVpn
             body = body.Trim(); if (GroupEnd(body, body.IndexOf('{')) != body.Length - 1) throw new FormatException("TRAILING_DUMP_DATA");
             // Exactly one SyncedRouteInfo is allowed, so peer data from another scope cannot be
             // mixed in.
-            List<string> manager = Bodies(body, "SyncedRouteInfo"); if (manager.Count != 1) throw new FormatException("SYNC_SCOPE");
-            string infos; if (!Fields(manager[0]).TryGetValue("peer_infos", out infos)) throw new FormatException("PEER_INFOS_MISSING");
+            List<string> synced = Bodies(body, "SyncedRouteInfo"); if (synced.Count != 1) throw new FormatException("SYNC_SCOPE");
+            string infos; if (!Fields(synced[0]).TryGetValue("peer_infos", out infos)) throw new FormatException("PEER_INFOS_MISSING");
             int matches = 0; bool proven = false;
             foreach (string info in Bodies(infos, "RoutePeerInfo"))
             {
