@@ -87,10 +87,10 @@ namespace Engineering.VpnSetup {
       // The two default paths are always planned. Renamed desktop shortcuts that launch the
       // product without arguments are adopted too.
       var candidates=new HashSet<string>(StringComparer.OrdinalIgnoreCase){Path.Combine(Desktop,"工程协同·个人 VPN.lnk"),Path.Combine(Menu,"工程协同","工程协同·个人 VPN.lnk")};
-      if(Directory.Exists(Desktop)) foreach(var x in Directory.GetFiles(Desktop,"*.lnk")) { var p=x; NoLinks(p); var s=Shell().CreateShortcut(p); if(ProductTarget((string)s.TargetPath)&&string.IsNullOrEmpty((string)s.Arguments)) candidates.Add(p); }
+      if(Directory.Exists(Desktop)) foreach(var p in Directory.GetFiles(Desktop,"*.lnk")) { NoLinks(p); var s=Shell().CreateShortcut(p); if(ProductTarget((string)s.TargetPath)&&string.IsNullOrEmpty((string)s.Arguments)) candidates.Add(p); }
       var plans=new List<LinkPlan>();
-      foreach(var item in candidates) {
-        var p=item; NoLinks(p); byte[] before=null; if(File.Exists(p)) {
+      foreach(var p in candidates) {
+        NoLinks(p); byte[] before=null; if(File.Exists(p)) {
           // A file at a candidate path that does not launch this product is refused, never
           // overwritten. Its bytes are kept for change detection and rollback.
           var old=Shell().CreateShortcut(p); Require(ProductTarget((string)old.TargetPath)&&string.IsNullOrEmpty((string)old.Arguments),"FOREIGN_SHORTCUT_REFUSED: "+p); before=File.ReadAllBytes(p);

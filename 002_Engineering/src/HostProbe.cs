@@ -52,8 +52,7 @@ internal static class HostProbe {
         try {
           await client.ConnectAsync(ip, port).ConfigureAwait(false);
           whole.ThrowIfCancellationRequested();
-          var network = client.GetStream();
-          using (var tls = new SslStream(network, false, new RemoteCertificateValidationCallback(validate))) {
+          using (var tls = new SslStream(client.GetStream(), false, validate)) {
             await tls.AuthenticateAsClientAsync(host, new X509CertificateCollection(), System.Security.Authentication.SslProtocols.Tls12, false).ConfigureAwait(false);
             whole.ThrowIfCancellationRequested();
             if (!tls.IsAuthenticated || !tls.IsEncrypted) return new Outcome { Reason = "PROBE_TLS_UNAUTHENTICATED" };

@@ -924,10 +924,8 @@ namespace Engineering.PersonalVpn {
                 connected = false;
                 hostPathPending = true;
                 networkChangePending = false;
-                string localStatus =
-                        "本机网络状态查询尚未完成；未将查询失败认定为隧道断开，"
-                        + "未因此停止网络或请求管理员授权。将继续核对；也可主动断开。";
-                Busy(false, localStatus);
+                Busy(false, "本机网络状态查询尚未完成；未将查询失败认定为隧道断开，"
+                            + "未因此停止网络或请求管理员授权。将继续核对；也可主动断开。");
                 // Some codes pause automatic recovery while still leaving the tunnel running.
                 if (LocalQueryFaultPolicy.MustSuspend(code)) {
                     SuspendAutomaticRecovery("本机状态查询进程退出未确认，"

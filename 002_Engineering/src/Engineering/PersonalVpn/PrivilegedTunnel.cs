@@ -42,7 +42,7 @@ namespace Engineering.PersonalVpn {
    // rules, leaving LocalSystem and Administrators with inheritable full control, which then
    // covers network.toml and owner.json.
    var dir=System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),Service);RuntimePolicy.NoReparse(dir);System.IO.Directory.CreateDirectory(dir);var ds=new DirectorySecurity();ds.SetAccessRuleProtection(true,false);foreach(var sid in new[]{"S-1-5-18","S-1-5-32-544"})ds.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid),FileSystemRights.FullControl,System.Security.AccessControl.InheritanceFlags.ContainerInherit|System.Security.AccessControl.InheritanceFlags.ObjectInherit,System.Security.AccessControl.PropagationFlags.None,AccessControlType.Allow));System.IO.Directory.SetAccessControl(dir,ds);
-   var config=System.IO.Path.Combine(dir,"network.toml");var cfg=new StringBuilder("instance_name = \"engineering-personal-vpn\"\ndhcp = true\nlisteners = []\n[network_identity]\nnetwork_name = "+Protocol.Json.Serialize(net)+"\n[secure_mode]\nenabled = true\n");foreach(var p in peers){var u=new Uri(Convert.ToString(p));if(u.Scheme!="tcp"||u.Host!="203.0.113.10"||u.Port!=11010||u.UserInfo!=""||u.AbsolutePath!="/"||u.Query!=""||u.Fragment!="")throw new VpnError("CONNECTION_INVALID",null);cfg.Append("[[peer]]\nuri = "+Protocol.Json.Serialize(u.AbsoluteUri.TrimEnd(new char[]{'/'}))+"\n");}cfg.Append("[flags]\nprivate_mode = true\naccept_dns = false\nenable_exit_node = false\ndisable_ipv6 = true\n");System.IO.File.WriteAllText(config,cfg.ToString(),new UTF8Encoding(false));
+   var config=System.IO.Path.Combine(dir,"network.toml");var cfg=new StringBuilder("instance_name = \"engineering-personal-vpn\"\ndhcp = true\nlisteners = []\n[network_identity]\nnetwork_name = "+Protocol.Json.Serialize(net)+"\n[secure_mode]\nenabled = true\n");foreach(var p in peers){var u=new Uri(Convert.ToString(p));if(u.Scheme!="tcp"||u.Host!="203.0.113.10"||u.Port!=11010||u.UserInfo!=""||u.AbsolutePath!="/"||u.Query!=""||u.Fragment!="")throw new VpnError("CONNECTION_INVALID",null);cfg.Append("[[peer]]\nuri = "+Protocol.Json.Serialize(u.AbsoluteUri.TrimEnd('/'))+"\n");}cfg.Append("[flags]\nprivate_mode = true\naccept_dns = false\nenable_exit_node = false\ndisable_ipv6 = true\n");System.IO.File.WriteAllText(config,cfg.ToString(),new UTF8Encoding(false));
    var existing=System.Linq.Enumerable.Any(ServiceController.GetServices(),delegate(ServiceController s){return s.ServiceName==Service;});
    if(!existing){
     // owner.json is written only when the service is created, so a reused service keeps its
@@ -60,7 +60,7 @@ namespace Engineering.PersonalVpn {
    /// Stable needs state 4, the same Pid as the first snapshot, port 15891 still owned, and the
    /// endpoint host still routed through the target peer.
    /// </summary>
-   public async Task<bool> Stable(){var current=WindowsServiceObservation.Snapshot();if(current.State!=4||current.Pid!=before.Pid)return false;if(!await WindowsRpcOwnership.Owned(current.Pid,15891))return false;var json=Protocol.Json;var peerOutput=await tunnel.Command("-p 127.0.0.1:15891 -o json -v peer list");var route=TrustedRelayPath.Find(json.Deserialize<object[]>(peerOutput),endpoint.Host);
+   public async Task<bool> Stable(){var current=WindowsServiceObservation.Snapshot();if(current.State!=4||current.Pid!=before.Pid)return false;if(!await WindowsRpcOwnership.Owned(current.Pid,15891))return false;var peerOutput=await tunnel.Command("-p 127.0.0.1:15891 -o json -v peer list");var route=TrustedRelayPath.Find(Protocol.Json.Deserialize<object[]>(peerOutput),endpoint.Host);
     if(route==null||route.PeerId!=target.PeerId)return false;var routeOutput=await tunnel.Command("-p 127.0.0.1:15891 -o json -v route dump");return TrustedRelayPath.MatchesDump(routeOutput,target.PeerId,RuntimePolicy.AuthorityPublicKey);
    }
   }
@@ -79,7 +79,7 @@ namespace Engineering.PersonalVpn {
     // install it.
     VerifyRuntime();
     if(observed.before.State!=4 || observed.before.Pid==0 || !await WindowsRpcOwnership.Owned(observed.before.Pid,15891))throw new VpnError("LOCAL_QUERY_INVALID",null);
-    var json=Protocol.Json;var peerOutput=await Command("-p 127.0.0.1:15891 -o json -v peer list");var peers=json.Deserialize<object[]>(peerOutput);
+    var peerOutput=await Command("-p 127.0.0.1:15891 -o json -v peer list");var peers=Protocol.Json.Deserialize<object[]>(peerOutput);
     bool ready=Array.Exists(peers,delegate(object value){
      var row=value as System.Collections.Generic.Dictionary<string,object>;object peerO;if(row==null||!row.TryGetValue("peer",out peerO)||!(peerO is System.Collections.Generic.Dictionary<string,object>))return false;var peer=(System.Collections.Generic.Dictionary<string,object>)peerO;object connsO;if(!peer.TryGetValue("conns",out connsO)||!(connsO is object[]))return false;
      // A peer is ready only if an open conn carries the pinned remote static key, rebuilt from the
@@ -96,7 +96,7 @@ namespace Engineering.PersonalVpn {
   /// <summary>
   /// The address check runs only when a peer session is present.
   /// </summary>
-  internal async Task<bool> Healthy(){bool connected=await PeerSessionPresent();return connected && PrivateAddressPresent();}
+  internal async Task<bool> Healthy(){return await PeerSessionPresent() && PrivateAddressPresent();}
   private static bool PrivateAddressPresent(){
    // Any interface query failure reports no address.
    try{return System.Linq.Enumerable.Any(System.Linq.Enumerable.SelectMany(System.Linq.Enumerable.Where(NetworkInterface.GetAllNetworkInterfaces(),delegate(NetworkInterface n){return n.OperationalStatus==OperationalStatus.Up;}),delegate(NetworkInterface n){return n.GetIPProperties().UnicastAddresses;}),delegate(UnicastIPAddressInformation a){return a.Address.ToString().StartsWith("10.144.144.");});}catch{return false;}

@@ -13,7 +13,7 @@ internal sealed class Tunnel {
  internal Task Connect(Dictionary<string,object> grant,CancellationToken cancellation)=>operations.Connect(()=>PrivilegedBridge.Run("connect",grant),cancellation);
  internal Task Stop()=>operations.Stop(StopOwned);
  private async Task StopOwned(){
-  ServiceController[] services=ServiceController.GetServices();ServiceController svc=services.FirstOrDefault(s=>s.ServiceName==PrivilegedTunnel.Service);
+  ServiceController svc=ServiceController.GetServices().FirstOrDefault(s=>s.ServiceName==PrivilegedTunnel.Service);
   // A missing or already stopped service skips the elevated stop call.
   if(svc==null)return;
   using(svc){svc.Refresh();if(svc.Status==ServiceControllerStatus.Stopped)return;}
