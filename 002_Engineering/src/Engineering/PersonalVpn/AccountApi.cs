@@ -77,7 +77,7 @@ internal static class Protocol {
         if(ieee.Length!=64)throw new VpnError("PROOF_INVALID");
         // DER INTEGER encoding: strip leading zeros but keep one byte, then prepend 0 when the top
         // bit is set so the value stays positive. For example, a 32-byte r starting 00 9A becomes
-        // 00 9A plus 30 bytes, encoded as 02 1F.
+        // 00 9A plus 30 bytes, encoded as 02 20.
         Func<byte[],byte[]> enc=b=>{int i=0;while(i<b.Length-1&&b[i]==0)i++;b=b.Skip(i).ToArray();if(b[0]>=0x80)b=new byte[]{0}.Concat(b).ToArray();return new byte[]{2,(byte)b.Length}.Concat(b).ToArray();};
         // Each INTEGER is at most 35 bytes, so the sequence is at most 70 bytes. That keeps every
         // length under 128, where the one-byte short form is valid.
